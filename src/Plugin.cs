@@ -72,7 +72,7 @@ namespace Mailbox
         private void OnDestroy()
         {
             // Removes only this plugin's patches, leaving other mods' Harmony patches in place.
-            _harmony?.UnpatchSelf();
+            _harmony?.UnpatchAll(PluginGuid);
         }
 
         private void BindConfig()
