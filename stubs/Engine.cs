@@ -285,7 +285,7 @@ namespace UnityEngine
         // steps frames until the given time has passed
         public static void Run(float seconds, float deltaTime = 0.1f)
         {
-            for (float end = Time.time + seconds; Time.time < end - deltaTime / 2;) Step(deltaTime);
+            for (float end = Time.time + seconds; Time.time < end;) Step(deltaTime);
         }
 
         // Destroys every object, as when the host quits; Time goes on.
