@@ -357,7 +357,6 @@ public class Localization
     };
     private string _language = "English";
 
-    public string GetSelectedLanguage() => _language;
     public void SetLanguage(string language) => _language = language;
 
     public string Localize(string text) =>

@@ -166,6 +166,8 @@ public class MailboxTests
         Assert.All(scene.Letters, l => Assert.True(l.Read));
         scene.Use(scene.Ana);
         Assert.Equal("Letter from Bob", TextViewer.instance.m_topic);
+        scene.Use(scene.Ana);
+        Assert.Equal("Anonymous letter", TextViewer.instance.m_topic);
     }
 
     [Fact]
@@ -241,10 +243,9 @@ public class MailboxTests
         scene.Use(scene.Bob, text: "hello");
         var package = new ZPackage(scene.Zdo.GetString(LetterStore.ZdoKey));
         Assert.Equal((1, 1), (package.ReadInt(), package.ReadInt()));
-        var other = new ZPackage();
-        other.Write(2);
-        other.Write(0);
-        scene.Zdo.Set(LetterStore.ZdoKey, other.GetBase64());
+        byte[] other = System.Convert.FromBase64String(scene.Zdo.GetString(LetterStore.ZdoKey));
+        other[0] = 2;
+        scene.Zdo.Set(LetterStore.ZdoKey, System.Convert.ToBase64String(other));
         Assert.Empty(scene.Letters);
         Assert.DoesNotContain("Could not read", scene.Log);
         scene.Zdo.Set(LetterStore.ZdoKey, "AQAAAAEAAAA=");
