@@ -407,7 +407,6 @@ public static class World
     {
         EngineLoop.Reset();
         Jotunn.Managers.PrefabManager.Reset();
-        Player.m_localPlayer = null;
     }
 
     private static GameObject Prefab(GameObject parent, string name)
