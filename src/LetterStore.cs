@@ -72,15 +72,15 @@ internal static class LetterStore
         zdo.Set(ZdoKey, pkg.GetBase64());
     }
 
-    // no rich text tags, and a '$' would be read as a localization key, so a zero-width space
-    // follows it
+    // no rich text tags, and a '$' would be read as a localization key, so one zero-width space
+    // follows it, also when the text was sanitized before
     public static string Sanitize(string text)
     {
         if (text is null)
         {
             return "";
         }
-        text = text.Replace('<', ' ').Replace('>', ' ').Replace("$", "$" + ZeroWidthSpace).Trim();
+        text = text.Replace('<', ' ').Replace('>', ' ').Replace("$" + ZeroWidthSpace, "$").Replace("$", "$" + ZeroWidthSpace).Trim();
         if (text.Length <= MaxLength)
         {
             return text;

@@ -240,7 +240,7 @@ internal class MailboxComponent : MonoBehaviour, Hoverable, Interactable, TextRe
             if (viewer.m_runeText != null)
             {
                 // the rune font lacks accented letters, so those are shown as their base letters
-                viewer.m_runeText.text = LetterStore.ForRuneFont(letter.Text);
+                viewer.m_runeText.text = LetterStore.ForRuneFont(letter.Text + "\n\n" + date);
             }
         }
         this._lastReadId = letter.Id;

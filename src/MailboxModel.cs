@@ -38,21 +38,21 @@ internal static class MailboxModel
         model.layer = LayerMask.NameToLayer("piece");
 
         Mesh cube = PrimitiveMesh(PrimitiveType.Cube);
-        Mesh sphere = PrimitiveMesh(PrimitiveType.Sphere); // a flattened half-sphere for the roof
+        Mesh cylinder = PrimitiveMesh(PrimitiveType.Cylinder); // a cylinder lying along the box for the roof
         Transform root = model.transform;
 
         // ---- the body: a post on a foot plate, the box on top with a rounded roof ----
         Part(root, "foot", cube, prototype, new Vector3(0.0f, 0.02f, 0.0f), new Vector3(0.26f, 0.04f, 0.26f));
         Part(root, "post", cube, prototype, new Vector3(0.0f, 0.50f, 0.0f), new Vector3(0.09f, 1.0f, 0.09f));
         Part(root, "box", cube, prototype, new Vector3(0.0f, 1.11f, 0.0f), new Vector3(0.28f, 0.22f, 0.46f));
-        Part(root, "roof", sphere, prototype, new Vector3(0.0f, 1.22f, 0.0f), new Vector3(0.28f, 0.23f, 0.28f), Quaternion.Euler(90f, 0f, 0f));
+        Part(root, "roof", cylinder, prototype, new Vector3(0.0f, 1.22f, 0.0f), new Vector3(0.28f, 0.23f, 0.28f), Quaternion.Euler(90f, 0f, 0f));
 
         // ---- iron bands around the box and roof, one near the front and one near the back ----
         for (int index = 0; index < 2; index++)
         {
             float z = index == 0 ? -0.15f : 0.15f;
             Part(root, "band", cube, iron, new Vector3(0.0f, 1.11f, z), new Vector3(0.295f, 0.225f, 0.025f));
-            Part(root, "band_roof", sphere, iron, new Vector3(0.0f, 1.22f, z), new Vector3(0.295f, 0.0125f, 0.295f), Quaternion.Euler(90f, 0f, 0f));
+            Part(root, "band_roof", cylinder, iron, new Vector3(0.0f, 1.22f, z), new Vector3(0.295f, 0.0125f, 0.295f), Quaternion.Euler(90f, 0f, 0f));
         }
 
         // the door on the front, a hair in front of the box so the faces don't flicker

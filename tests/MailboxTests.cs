@@ -22,6 +22,7 @@ public class MailboxTests
         Assert.Equal("mailbox_model", model.name);
         Assert.Same(model.gameObject, prefab.GetComponent<WearNTear>().m_new);
         Assert.Equal("iron", model.Find("band").GetComponent<MeshRenderer>().sharedMaterial.name);
+        Assert.All(new[] { "roof", "band_roof" }, part => Assert.Equal("Cylinder", model.Find(part).GetComponent<MeshFilter>().sharedMesh.name));
         Assert.NotNull(scene.Box.transform.Find(MailboxModel.FlagPath));
     }
 
@@ -158,8 +159,9 @@ public class MailboxTests
         scene.Use(scene.Bob, alt: true, text: "second");
         scene.Use(scene.Ana);
         Assert.Equal("Letter from Bob", TextViewer.instance.m_topic);
+        string date = new System.DateTime(scene.Letters[0].SentTicks, System.DateTimeKind.Utc).ToLocalTime().ToString("dd/MM/yyyy HH:mm");
         Assert.StartsWith("Olá, café?\nBob\n\n", TextViewer.instance.m_text);
-        Assert.Equal("Ola, cafe?\\nBob", TextViewer.instance.m_runeText.text);
+        Assert.Equal("Ola, cafe?\\nBob\n\n" + date, TextViewer.instance.m_runeText.text);
         Assert.Equal(new[] { true, false }, scene.Letters.Select(l => l.Read));
         scene.Use(scene.Ana);
         Assert.Equal("Anonymous letter", TextViewer.instance.m_topic);
