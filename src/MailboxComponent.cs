@@ -230,17 +230,18 @@ internal class MailboxComponent : MonoBehaviour, Hoverable, Interactable, TextRe
         DateTime local = new DateTime(letter.SentTicks, DateTimeKind.Utc).ToLocalTime();
         // a fixed date format, independent of the system culture
         string date = local.ToString("dd/MM/yyyy HH:mm");
+        string body = letter.Text + "\n\n" + date;
         string headline = string.IsNullOrEmpty(letter.Sender)
             ? Translations.Get("$renrador_mailbox_anonymous_letter")
             : Translations.Format("$renrador_mailbox_letter_from", LetterStore.Sanitize(letter.Sender));
         TextViewer viewer = TextViewer.instance;
         if (viewer != null)
         {
-            viewer.ShowText(TextViewer.Style.Rune, headline, letter.Text + "\n\n" + date, true);
+            viewer.ShowText(TextViewer.Style.Rune, headline, body, true);
             if (viewer.m_runeText != null)
             {
                 // the rune font lacks accented letters, so those are shown as their base letters
-                viewer.m_runeText.text = LetterStore.ForRuneFont(letter.Text + "\n\n" + date);
+                viewer.m_runeText.text = LetterStore.ForRuneFont(body);
             }
         }
         this._lastReadId = letter.Id;
