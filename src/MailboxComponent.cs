@@ -87,14 +87,14 @@ internal class MailboxComponent : MonoBehaviour, Hoverable, Interactable, TextRe
                  && Vector3.Distance(Player.m_localPlayer.transform.position, base.transform.position) < AnnounceDistance)
         {
             this._announced = true;
-            Message(MessageHud.MessageType.Center, Translations.Format("$renrador_mailbox_you_have_mail", unread));
+            Message(MessageHud.MessageType.Center, Translations.Format(Translations.YouHaveMail, unread));
         }
     }
 
     // Hoverable
     public string GetHoverName()
     {
-        return Translations.Get("$piece_renrador_mailbox");
+        return Translations.Get(Translations.PieceName);
     }
 
     // Hoverable
@@ -112,25 +112,25 @@ internal class MailboxComponent : MonoBehaviour, Hoverable, Interactable, TextRe
         }
         string owner = this._nview.GetZDO().GetString(OwnerNameKey);
         string text = string.IsNullOrEmpty(owner)
-            ? Translations.Get("$piece_renrador_mailbox")
-            : Translations.Format("$renrador_mailbox_owned_by", owner);
+            ? Translations.Get(Translations.PieceName)
+            : Translations.Format(Translations.OwnedBy, owner);
         List<Letter> letters = this.Letters();
         if (this.IsMine())
         {
             if (letters.Count == 0)
             {
-                return text + "\n" + Translations.Get("$renrador_mailbox_empty");
+                return text + "\n" + Translations.Get(Translations.Empty);
             }
-            return text + "\n" + Translations.Format("$renrador_mailbox_counts", CountUnread(letters), letters.Count) + "\n" +
-                   Translations.Get("[<color=yellow><b>$KEY_Use</b></color>] $renrador_mailbox_read") +
-                   (this._lastReadId != 0 ? "\n" + Translations.Get("[<color=yellow><b>" + AltKey() + " + $KEY_Use</b></color>] $renrador_mailbox_delete") : "");
+            return text + "\n" + Translations.Format(Translations.Counts, CountUnread(letters), letters.Count) + "\n" +
+                   Translations.Get("[<color=yellow><b>$KEY_Use</b></color>] " + Translations.Read) +
+                   (this._lastReadId != 0 ? "\n" + Translations.Get("[<color=yellow><b>" + AltKey() + " + $KEY_Use</b></color>] " + Translations.Delete) : "");
         }
         if (letters.Count >= LetterStore.MaxLetters)
         {
-            return text + "\n" + Translations.Get("$renrador_mailbox_full");
+            return text + "\n" + Translations.Get(Translations.Full);
         }
-        return text + "\n" + Translations.Get("[<color=yellow><b>$KEY_Use</b></color>] $renrador_mailbox_write") + "\n" +
-               Translations.Get("[<color=yellow><b>" + AltKey() + " + $KEY_Use</b></color>] $renrador_mailbox_write_anonymous");
+        return text + "\n" + Translations.Get("[<color=yellow><b>$KEY_Use</b></color>] " + Translations.Write) + "\n" +
+               Translations.Get("[<color=yellow><b>" + AltKey() + " + $KEY_Use</b></color>] " + Translations.WriteAnonymous);
     }
 
     // the alt key as the game shows it: AltKeys on a gamepad with the non-classic layout,
@@ -161,7 +161,7 @@ internal class MailboxComponent : MonoBehaviour, Hoverable, Interactable, TextRe
         }
         if (this.Letters().Count >= LetterStore.MaxLetters)
         {
-            Message(MessageHud.MessageType.Center, Translations.Get("$renrador_mailbox_full"));
+            Message(MessageHud.MessageType.Center, Translations.Get(Translations.Full));
             return true;
         }
         if (Time.time - s_lastWriteTime < WriteCooldown || TextInput.instance == null)
@@ -171,7 +171,7 @@ internal class MailboxComponent : MonoBehaviour, Hoverable, Interactable, TextRe
         this._writeAnonymous = alt;
         string name = this._nview.GetZDO().GetString(OwnerNameKey);
         // the prompt tells up front whether the letter goes out signed or anonymously
-        string topic = Translations.Format(alt ? "$renrador_mailbox_write_topic_anonymous" : "$renrador_mailbox_write_topic", name);
+        string topic = Translations.Format(alt ? Translations.WriteTopicAnonymous : Translations.WriteTopic, name);
         TextInput.instance.RequestText(this, topic, LetterStore.MaxLength);
         return true;
     }
@@ -208,7 +208,7 @@ internal class MailboxComponent : MonoBehaviour, Hoverable, Interactable, TextRe
             OwnerNotify.Send(this._piece.GetCreator(), sender, base.transform.position);
         }
         string owner = this._nview.GetZDO().GetString(OwnerNameKey);
-        Message(MessageHud.MessageType.Center, Translations.Format("$renrador_mailbox_sent", owner));
+        Message(MessageHud.MessageType.Center, Translations.Format(Translations.Sent, owner));
     }
 
     // the owner reads one letter per use: the first unread one, or once all are read, the one
@@ -218,7 +218,7 @@ internal class MailboxComponent : MonoBehaviour, Hoverable, Interactable, TextRe
         List<Letter> letters = this.Letters();
         if (letters.Count == 0)
         {
-            Message(MessageHud.MessageType.Center, Translations.Get("$renrador_mailbox_empty"));
+            Message(MessageHud.MessageType.Center, Translations.Get(Translations.Empty));
             return;
         }
         Letter letter = letters.Find(l => !l.Read);
@@ -232,8 +232,8 @@ internal class MailboxComponent : MonoBehaviour, Hoverable, Interactable, TextRe
         string date = local.ToString("dd/MM/yyyy HH:mm");
         string body = letter.Text + "\n\n" + date;
         string headline = string.IsNullOrEmpty(letter.Sender)
-            ? Translations.Get("$renrador_mailbox_anonymous_letter")
-            : Translations.Format("$renrador_mailbox_letter_from", LetterStore.Sanitize(letter.Sender));
+            ? Translations.Get(Translations.AnonymousLetter)
+            : Translations.Format(Translations.LetterFrom, LetterStore.Sanitize(letter.Sender));
         TextViewer viewer = TextViewer.instance;
         if (viewer != null)
         {
@@ -261,7 +261,7 @@ internal class MailboxComponent : MonoBehaviour, Hoverable, Interactable, TextRe
         this._nview.InvokeRPC(RpcDelete, this._lastReadId);
         this._lastReadId = 0;
         TextViewer.instance?.Hide();
-        Message(MessageHud.MessageType.Center, Translations.Get("$renrador_mailbox_deleted"));
+        Message(MessageHud.MessageType.Center, Translations.Get(Translations.Deleted));
     }
 
     // ---- RPC handlers: only the ZDO owner changes the stored letters ----

@@ -21,8 +21,8 @@ internal static class MailboxPiece
         PrefabManager.OnVanillaPrefabsAvailable -= AddPiece;
 
         PieceConfig pieceConfig = new PieceConfig();
-        pieceConfig.Name = "$piece_renrador_mailbox";
-        pieceConfig.Description = "$piece_renrador_mailbox_desc";
+        pieceConfig.Name = Translations.PieceName;
+        pieceConfig.Description = Translations.PieceDescription;
         pieceConfig.PieceTable = PieceTables.Hammer;
         pieceConfig.Category = PieceCategories.Furniture;
         pieceConfig.Usage = new string[] { PieceUsages.Furniture, PieceUsages.Decor };

@@ -29,7 +29,7 @@ namespace Mailbox
 
             SoundPlayer.Instance?.Play2D();
 
-            if (string.IsNullOrEmpty(sender)) sender = Translations.Get("$renrador_mailbox_anonymous");
+            if (string.IsNullOrEmpty(sender)) sender = Translations.Get(Translations.Anonymous);
             if (MessageHud.instance != null)
             {
                 string message = Plugin.NotifyMessage.Value;
@@ -38,7 +38,7 @@ namespace Mailbox
                 MessageHud.instance.ShowMessage(MessageHud.MessageType.Center, message.Replace("{player}", sender));
             }
 
-            MapPing.Show(position, Translations.Format("$renrador_mailbox_new_letter_pin", sender), Plugin.MapPingSeconds.Value);
+            MapPing.Show(position, Translations.Format(Translations.NewLetterPin, sender), Plugin.MapPingSeconds.Value);
         }
 
         [HarmonyPatch(typeof(Game), nameof(Game.Start))]

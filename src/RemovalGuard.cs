@@ -29,7 +29,7 @@ namespace Mailbox
             {
                 s_lastHint = Time.time;
                 MessageHud.instance.ShowMessage(MessageHud.MessageType.TopLeft,
-                    Translations.Get("$renrador_mailbox_remove_hint"));
+                    Translations.Get(Translations.RemoveHint));
             }
         }
     }
