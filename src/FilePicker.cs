@@ -37,7 +37,7 @@ internal static class FilePicker
         _isOpen = true;
         var owner = GetActiveWindow();
         // opens the dialog on its own thread so the game doesn't freeze while it's up
-        var thread = new Thread(new ThreadStart(delegate { Run(owner); })) { IsBackground = true, Name = "Mailbox file picker" };
+        var thread = new Thread(() => Run(owner)) { IsBackground = true, Name = "Mailbox file picker" };
         thread.SetApartmentState(ApartmentState.STA);
         thread.Start();
     }

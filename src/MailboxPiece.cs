@@ -33,9 +33,8 @@ internal static class MailboxPiece
             new RequirementConfig("Wood", 4, 0, true),
             new RequirementConfig("Copper", 1, 0, true)
         };
-        PieceConfig config = pieceConfig;
 
-        CustomPiece piece = new CustomPiece(PrefabName, BasePrefab, config);
+        CustomPiece piece = new CustomPiece(PrefabName, BasePrefab, pieceConfig);
         if (!piece.IsValid())
         {
             Plugin.Log.LogError("Could not create the mailbox piece from '" + BasePrefab + "'.");
