@@ -117,13 +117,13 @@ namespace Mailbox
             // the config file instead.
             if (!FilePicker.IsSupported) return;
 
-            bool was = GUI.enabled;
+            bool wasEnabled = GUI.enabled;
             // Browse is disabled while a picker is open so only one picker can run at a time. The
             // previous GUI.enabled state is restored so later rows are unaffected.
-            GUI.enabled = was && !FilePicker.IsOpen;
+            GUI.enabled = wasEnabled && !FilePicker.IsOpen;
             if (GUILayout.Button(FilePicker.IsOpen ? "Choosing..." : "Browse...", GUILayout.Width(90f)))
                 FilePicker.Open();
-            GUI.enabled = was;
+            GUI.enabled = wasEnabled;
         }
 
         private static void DrawTestButton(ConfigEntryBase entry)
